@@ -137,8 +137,7 @@ namespace NetMon.Tests
             hash.add(new NetMon.Socket("127.0.0.1", 80, PacketType.eUDP));
             Assert.Equal(2, hash.SocketsHash.Count);
             hash.remove(new NetMon.Socket("", 80, PacketType.eTCP));
-            Assert.Equal(1, hash.SocketsHash.Count);
-            Assert.True(hash.SocketsHash.Contains(new NetMon.Socket("", 80, PacketType.eUDP)));
+            Assert.Equal(new NetMon.Socket("", 80, PacketType.eUDP), Assert.Single(hash.SocketsHash.Keys));
         }
     }
 }
