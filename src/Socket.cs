@@ -28,7 +28,7 @@ namespace NetMon
         public UInt32 NIp
         {
             get { return m_nIp; }
-            set { m_nIp = value; }
+            set { m_nIp = value; m_bIsNumIpSet = true; }
         }
 
         public String Ip
@@ -41,8 +41,7 @@ namespace NetMon
                         (m_nIp >> 8) & 0xFF,
                         (m_nIp >> 16) & 0xFF,
                         (m_nIp >> 24) & 0xFF);
-                    // Clearing the flag caches the string; a later NIp assignment does not rebuild
-                    // it, because the setter leaves the flag unset.
+                    // Clearing the flag caches the string until the next NIp assignment.
                     m_bIsNumIpSet = false;
                 }
                 return m_sIp;
@@ -50,6 +49,7 @@ namespace NetMon
             set
             {
                 m_sIp = value;
+                m_bIsNumIpSet = false;
             }
         }
 
