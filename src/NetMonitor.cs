@@ -171,16 +171,15 @@ namespace NetMon
                             }
                         }
                     }
+                    m_timeFromLastRefresh = DateTime.Now;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // Any failure, including native errors, is swallowed; maps may be partly filled.
-                String sMsg = ex.Message;
+                // A failure, including native errors, reaches the caller; maps may be partly
+                // filled, and the time of the last refresh is left as it was.
+                throw;
             }
-            // Set even after an exception, so GetPidOfSocket waits the full interval before an
-            // elapsed-time refresh.
-            m_timeFromLastRefresh = DateTime.Now;
         }
 
         public enum WorkingMode
