@@ -45,7 +45,7 @@ namespace NetMon
         {
             lock (m_Lock)
             {
-                return ((m_pidToSocketsHash.Contains(nPid)) ? true : false);
+                return m_pidToSocketsHash.Contains(nPid);
             }
         }
 
@@ -86,8 +86,7 @@ namespace NetMon
             we miss it. therefore we refresh and check the list again,
             to reduce as much as we can the chance we missed new connection.
             */
-            bool bHaveNewPids = ((pids.Count > 0) ? true : false);
-            if (bHaveNewPids)
+            if (pids.Count > 0)
             {
                 // Runs outside m_Lock here; the refresh takes the lock itself.
                 RefreshPidsAndSocketLists();
