@@ -103,7 +103,7 @@ namespace NetMon
                 IDictionaryEnumerator myEnumerator = m_pidToSocketsHash.GetEnumerator();
                 while (myEnumerator.MoveNext())
                 {
-                    if (!pidList.Contains((int)myEnumerator.Key))
+                    if (!pidList.Contains(myEnumerator.Key))
                     {
                         pids.Add((int)myEnumerator.Key);
                     }
@@ -131,8 +131,8 @@ namespace NetMon
                         {
                             NMonDll.GetSocket(i, ref s);
                             // The PID arrives as 16-bit wPID, so values stay between 0 and 65535.
-                            int PID = Convert.ToInt32(s.wPID);
-                            Socket newSocket = new Socket((UInt32)s.dwLocalIP, (int)s.wLocalPort, (PacketType)s.dwType);
+                            int PID = s.wPID;
+                            Socket newSocket = new Socket(s.dwLocalIP, s.wLocalPort, (PacketType)s.dwType);
                             // First entry for a port and protocol wins, except when it holds PID
                             // 0, handled below.
                             if (!m_socketToPidHash.Contains(newSocket))
