@@ -104,10 +104,10 @@ namespace NetMon
             {
                 return false;
             }
-            Socket cTmp = (Socket)obj;
+            Socket other = (Socket)obj;
             // Two sockets on different local addresses but the same port and protocol compare
             // equal and collapse to one hash key.
-            return ( (m_nPort == cTmp.m_nPort) && (m_eProtocol == cTmp.m_eProtocol) );
+            return ( (m_nPort == other.m_nPort) && (m_eProtocol == other.m_eProtocol) );
         }
     }
 }
